@@ -79,6 +79,7 @@ namespace Excel2Ox
 				}
 			}
 			catch { }
+			Console.SetOut(stdout);
 
 			if (OxCallBack.HaveErrorMessage())
 				MessageBox.Show(OxCallBack.GetErrorMessage());
@@ -125,6 +126,7 @@ namespace Excel2Ox
 				}
 			}
 			catch { }
+			Console.SetOut(stdout);
 
 			if (OxCallBack.HaveErrorMessage())
 				MessageBox.Show(OxCallBack.GetErrorMessage());

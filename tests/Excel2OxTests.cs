@@ -11,10 +11,11 @@ public class Excel2OxTests
 	private static readonly string s_sDir;
 	private static readonly object[,] s_axMissing = { { ExcelMissing.Value } };
 
-	// plays Excel: the .xll as built, its default program Test.ox beside src
+	// plays Excel: the .xll as built in a folder named with a dot and a hyphen,
+	// its default program Test.ox beside src
 	static Excel2OxTests()
 	{
-		s_sDir = Path.Combine(Path.GetTempPath(), "oxtest" + Guid.NewGuid().ToString("N"));
+		s_sDir = Path.Combine(Path.GetTempPath(), "ox.test-" + Guid.NewGuid().ToString("N"));
 		string sBin = Path.Combine(s_sDir, "Ox_UDF/Excel2Ox/bin/Debug");
 		Directory.CreateDirectory(sBin);
 		File.WriteAllText(Path.Combine(s_sDir, "Test.ox"),

@@ -21,12 +21,13 @@ namespace Excel2Ox
 				m_sOxFileName = m_sOxFileName.Replace(
 					"\\Ox_UDF\\Excel2Ox\\bin\\Debug", "");
 
-				if (m_sOxFileName.IndexOf('.') > 0)
+				int iIdx = m_sOxFileName.LastIndexOf('\\');
+				if (m_sOxFileName.IndexOf('.', iIdx) > 0)
 					m_sOxFileName = m_sOxFileName.Substring(0,
-						m_sOxFileName.IndexOf('.'));
-				if (m_sOxFileName.IndexOf('-') > 0)
+						m_sOxFileName.IndexOf('.', iIdx));
+				if (m_sOxFileName.IndexOf('-', iIdx) > 0)
 					m_sOxFileName = m_sOxFileName.Substring(0,
-						m_sOxFileName.IndexOf('-'));
+						m_sOxFileName.IndexOf('-', iIdx));
 			}
 		}
 

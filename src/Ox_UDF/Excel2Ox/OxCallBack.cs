@@ -92,22 +92,22 @@ namespace Excel2Ox
 			}
 			Console.WriteLine("Started Ox program: " + sOxFile);
 
-			int num = CountArgs(args);
+			int cArgs = CountArgs(args);
 			object result = 0;
 
-			IntPtr oRetCode1 = Ox.OxStoreCreate(1);
+			IntPtr oFunc = Ox.OxStoreCreate(1);
 			IntPtr oRetVal = Ox.OxStoreCreate(1);
 			// Ox expects arguments stored in an array, this array includes the
 			// function name
 			IntPtr a_oArg = Ox.OxStoreCreate(1);
-			Ox.OxLibValArrayCalloc(a_oArg, num);
+			Ox.OxLibValArrayCalloc(a_oArg, cArgs);
 
-			OxObject.Object2OxVal(oRetCode1, sFunc);
-			for (int i = 0; i < num; i++)
+			OxObject.Object2OxVal(oFunc, sFunc);
+			for (int i = 0; i < cArgs; i++)
 				OxObject.Object2OxVal(Ox.OxValGetArrayVal(a_oArg, i), args[i]);
 
-			if (Ox.FOxCallBack(oRetCode1, oRetVal,
-				Ox.OxValGetArrayVal(a_oArg, 0), num) != 1)
+			if (Ox.FOxCallBack(oFunc, oRetVal,
+				Ox.OxValGetArrayVal(a_oArg, 0), cArgs) != 1)
 			{
 				Console.WriteLine("Failed to call: " + sFunc);
 				result = "#OxError: Failed call to: " + sFunc;
@@ -119,7 +119,7 @@ namespace Excel2Ox
 
 			Ox.OxStoreDelete(a_oArg, 1);
 			Ox.OxStoreDelete(oRetVal, 1);
-			Ox.OxStoreDelete(oRetCode1, 1);
+			Ox.OxStoreDelete(oFunc, 1);
 
 			Ox.OxMainExit();
 			return result;

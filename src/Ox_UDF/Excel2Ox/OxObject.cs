@@ -143,9 +143,7 @@ namespace Excel2Ox
 					return ExcelDna.Integration.ExcelError.ExcelErrorNA;
 				return x;
 			case Ox.OxTypes.OX_STRING:
-				string s = Marshal.PtrToStringAnsi(
-					Ox.OxValGetString(Oxobj));
-				return s;
+				return Marshal.PtrToStringAnsi(Ox.OxValGetString(Oxobj));
 			case Ox.OxTypes.OX_MATRIX:
 			{
 				int iRows = Ox.OxValGetMatr(Oxobj);
